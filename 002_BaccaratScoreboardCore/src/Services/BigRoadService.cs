@@ -194,8 +194,8 @@ public class BigRoadService
         int row = targetRow;
         int col = startCol;
 
-        // 边界检查
-        if (row >= MaxRows) row = MaxRows - 1;
+        // 边界检查：碰到底部时在最后一行向右
+        if (row >= MaxRows) { row = MaxRows - 1; col++; }
 
         // 检查目标位置是否被占
         if (row < MaxRows && col < MaxCols && _grid[row, col] != null && _grid[row, col].IsOccupied)

@@ -1,0 +1,8 @@
+namespace BaccaratCalculator.Core.Models;
+
+public enum BaccaratResult
+{
+    BankerWin,
+    PlayerWin,
+    Tie
+}
