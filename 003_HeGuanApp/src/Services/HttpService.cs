@@ -57,9 +57,12 @@ namespace HeGuanApp.Services
                     return false;
                 }
 
-                // The stored refresh token is only checked for presence. The request itself
-                // carries no header or query built from it.
-                var responseText = await _client.GetStringAsync($"{BaseUrl}/refreshToken");
+                // The stored refresh token is sent in the refreshToken header, escaped as the
+                // accessToken header is.
+                var request = new HttpRequestMessage(HttpMethod.Get, $"{BaseUrl}/refreshToken");
+                request.Headers.Add("refreshToken", Uri.EscapeDataString(refreshToken));
+                var response = await _client.SendAsync(request);
+                var responseText = await response.Content.ReadAsStringAsync();
                 // responseText 可能被引号包裹 - 去掉最外层的引号
                 responseText = responseText.Trim('"');
                 

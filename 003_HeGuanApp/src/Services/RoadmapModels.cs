@@ -64,8 +64,8 @@ public static class RoadmapMapper
         // a result always has a value for every field.
         return new GameResult(
             result: resultType,
-            hasBankerPair: r.HasBankerPair ?? false,
-            hasPlayerPair: r.HasPlayerPair ?? false,
+            bankerPair: r.HasBankerPair ?? false,
+            playerPair: r.HasPlayerPair ?? false,
             luckySix: luckySix
         )
         {

@@ -23,7 +23,7 @@ public partial class GameSummaryWindow : Window
     /// </summary>
     private System.Collections.Generic.List<UserRoundStatVo> _allRoundUsers = new();
 
-    public GameSummaryWindow(long groupId, long? preferredRoundId)
+    public GameSummaryWindow(long groupId, long? preferredRoundId = null)
     {
         _groupId          = groupId;
         _preferredRoundId = preferredRoundId;

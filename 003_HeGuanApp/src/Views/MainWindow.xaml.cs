@@ -16,6 +16,9 @@ namespace HeGuanApp.Views
         public MainWindow(string username)
         {
             InitializeComponent();
+            // WPF makes the first window created the main window, the login window when the
+            // program starts without a saved login; the other windows reach this one through it.
+            Application.Current.MainWindow = this;
             _httpService = ServiceLocator.HttpService;
             _username = username;
             UsernameLabel.Text = username;

@@ -246,8 +246,8 @@ namespace HeGuanApp.Views
                     var (uploadSuccess, uploadMsg, uploadData) = await _httpService.UploadImageAsync(
                         _selectedAvatarPath,
                         accessToken,
-                        saveSmallImage: true,
-                        saveOriginImage: false
+                        isPermanent: true,
+                        withThumb: true
                     );
 
                     // After a failed upload _selectedAvatarPath stays set, so the next Save tries

@@ -130,8 +130,8 @@ public partial class RoadmapPanelControl : UserControl
             double sz = BeadCell - pad * 2;
             Brush colorBrush = c.CellType switch
             {
-                CellType.Banker => Brushes.Red,
-                CellType.Player => Brushes.Blue,
+                CellType.BankerWin => Brushes.Red,
+                CellType.PlayerWin => Brushes.Blue,
                 CellType.Tie => Brushes.Green,
                 _ => Brushes.LightGray
             };
@@ -207,8 +207,8 @@ public partial class RoadmapPanelControl : UserControl
 
     private static void DrawPredictionIcon(Canvas canvas, double x, double y, double size, CellType cellType)
     {
-        // An Unknown result has no derived-road shape, so a grey question mark is drawn instead.
-        if (cellType == CellType.Unknown)
+        // Empty means no prediction: it has no derived-road shape, so a grey question mark is drawn instead.
+        if (cellType == CellType.Empty)
         {
             var c = new Ellipse { Width = size, Height = size, Stroke = Brushes.LightGray, StrokeThickness = 1, Fill = Brushes.WhiteSmoke };
             Canvas.SetLeft(c, x);
@@ -230,7 +230,7 @@ public partial class RoadmapPanelControl : UserControl
         double pad = 1;
         double sz = size - pad * 2;
         // Any cell type other than Banker gets a blue ring.
-        var circle = new Ellipse { Width = sz, Height = sz, StrokeThickness = 1.5, Stroke = cell.CellType == CellType.Banker ? Brushes.Red : Brushes.Blue, Fill = Brushes.Transparent };
+        var circle = new Ellipse { Width = sz, Height = sz, StrokeThickness = 1.5, Stroke = cell.CellType == CellType.BankerWin ? Brushes.Red : Brushes.Blue, Fill = Brushes.Transparent };
         Canvas.SetLeft(circle, x + pad);
         Canvas.SetTop(circle, y + pad);
         canvas.Children.Add(circle);
@@ -260,36 +260,36 @@ public partial class RoadmapPanelControl : UserControl
         double sz = size - pad * 2;
         // Only the three Red derived types are red; every other type, including Banker and Player,
         // gets blue here, though those two are redrawn by DrawMainRoadCell with their own colour.
-        var color = (cell.CellType is CellType.DerivedBigEyeRed or CellType.DerivedSmallRoadRed or CellType.DerivedCockroachRed) ? Brushes.Red : Brushes.Blue;
+        var color = (cell.CellType is CellType.RedHollow or CellType.RedSolid or CellType.RedSlash) ? Brushes.Red : Brushes.Blue;
 
         // Types not listed in this switch draw nothing.
         switch (cell.CellType)
         {
-            case CellType.DerivedBigEyeRed:
-            case CellType.DerivedBigEyeBlue:
+            case CellType.RedHollow:
+            case CellType.BlueHollow:
             {
                 var el = new Ellipse { Width = sz, Height = sz, Stroke = color, StrokeThickness = 1.5, Fill = Brushes.Transparent };
                 Canvas.SetLeft(el, x + pad); Canvas.SetTop(el, y + pad);
                 canvas.Children.Add(el);
                 break;
             }
-            case CellType.DerivedSmallRoadRed:
-            case CellType.DerivedSmallRoadBlue:
+            case CellType.RedSolid:
+            case CellType.BlueSolid:
             {
                 var dot = new Ellipse { Width = sz, Height = sz, Fill = color, Stroke = color };
                 Canvas.SetLeft(dot, x + pad); Canvas.SetTop(dot, y + pad);
                 canvas.Children.Add(dot);
                 break;
             }
-            case CellType.DerivedCockroachRed:
-            case CellType.DerivedCockroachBlue:
+            case CellType.RedSlash:
+            case CellType.BlueSlash:
             {
                 canvas.Children.Add(new Line { X1 = x + pad, Y1 = y + size - pad, X2 = x + size - pad, Y2 = y + pad, Stroke = color, StrokeThickness = 2 });
                 break;
             }
             // 主支也可能出现在衍生列中
-            case CellType.Banker:
-            case CellType.Player:
+            case CellType.BankerWin:
+            case CellType.PlayerWin:
                 // Main-road cells go through the grid layout and ignore the offsets passed to this
                 // method.
                 DrawMainRoadCell(canvas, cell, size);
