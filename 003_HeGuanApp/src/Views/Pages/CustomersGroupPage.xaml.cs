@@ -1,11 +1,19 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Diagnostics;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Documents;
+using System.Windows.Media;
+using System.Windows.Navigation;
+using System.Windows.Threading;
 using HeGuanApp.Services;
+using HeGuanApp.Views.Controls;
 
 namespace HeGuanApp.Views.Pages;
 
@@ -93,6 +101,18 @@ public partial class CustomersGroupPage : System.Windows.Controls.UserControl
         DataContext = this;
         InitializeComponent();
         GroupsGrid.ItemsSource = _rows;
+        _countdownTimer.Tick += CountdownTimer_OnTick;
+        Loaded += (_, _) =>
+        {
+            ServiceLocator.ImWebSocket.GroupMessageReceived -= OnGroupMessageReceived;
+            ServiceLocator.ImWebSocket.GroupMessageReceived += OnGroupMessageReceived;
+            _countdownTimer.Start();
+        };
+        Unloaded += (_, _) =>
+        {
+            ServiceLocator.ImWebSocket.GroupMessageReceived -= OnGroupMessageReceived;
+            _countdownTimer.Stop();
+        };
     }
 
     private async void CustomersGroupPage_OnLoaded(object sender, RoutedEventArgs e) =>
@@ -214,5 +234,279 @@ public partial class CustomersGroupPage : System.Windows.Controls.UserControl
         }
 
         await LoadGroupsAsync();
+    }
+
+    // ---- 群聊标签页：消息、表情、牌局流程 ----
+
+    private readonly DispatcherTimer _countdownTimer = new() { Interval = TimeSpan.FromSeconds(1) };
+    private readonly HashSet<GroupChatTabItemVm> _openedTabs = new();
+    private readonly HashSet<GroupChatTabItemVm> _busyTabs = new();
+    /// <summary>The message that the next send of a group quotes, chosen with 引用.</summary>
+    private readonly Dictionary<long, GroupChatMessageLineVm> _pendingQuotes = new();
+
+    private static string Token => ServiceLocator.TokenStorage.GetToken() ?? "";
+
+    /// <summary>表情选择列表：键为 "#名称;"，值为图片地址。</summary>
+    public static IReadOnlyList<KeyValuePair<string, string>> EmojiItems { get; } =
+        EmojiData.EmoTextList.Select(n => new KeyValuePair<string, string>($"#{n};", EmojiData.TextToUrl(n))).ToList();
+
+    /// <summary>文字正文：其中的 "#名称;" 显示为表情图片。</summary>
+    public static readonly DependencyProperty EmojiTextProperty = DependencyProperty.RegisterAttached(
+        "EmojiText", typeof(string), typeof(CustomersGroupPage), new PropertyMetadata(null, OnEmojiTextChanged));
+
+    public static string? GetEmojiText(DependencyObject d) => (string?)d.GetValue(EmojiTextProperty);
+
+    public static void SetEmojiText(DependencyObject d, string? value) => d.SetValue(EmojiTextProperty, value);
+
+    private static readonly Regex EmojiToken = new(@"#[^#;\s]+;");
+
+    private static void OnEmojiTextChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+    {
+        if (d is not TextBlock block) return;
+        var text = e.NewValue as string ?? "";
+        block.Inlines.Clear();
+        var last = 0;
+        foreach (Match m in EmojiToken.Matches(text))
+        {
+            // Unknown names stay as plain text.
+            if (EmojiData.TextToImage(m.Value) is not { } emoji) continue;
+            block.Inlines.Add(new Run(text[last..m.Index]));
+            block.Inlines.Add(emoji.Container);
+            last = m.Index + m.Length;
+        }
+        block.Inlines.Add(new Run(text[last..]));
+    }
+
+    private GroupChatTabItemVm? TabOf(long? groupId) => ChatTabs.FirstOrDefault(t => t.GroupId == groupId);
+
+    /// <summary>
+    /// Shows a message in its tab: a line with the same id is replaced (a recall, or a sent message
+    /// whose push and send reply both arrive), else it is inserted at the given place or appended.
+    /// </summary>
+    private void ShowMessage(GroupChatTabItemVm tab, GroupMessageVo message, int? insertAt = null)
+    {
+        var line = GroupChatMessageLineVm.From(message, _myUserId);
+        var existing = tab.Messages.FirstOrDefault(l => message.Id != null && l.Raw.Id == message.Id);
+        if (existing != null) tab.Messages[tab.Messages.IndexOf(existing)] = line;
+        else if (insertAt is int at) tab.Messages.Insert(Math.Min(at, tab.Messages.Count), line);
+        else tab.Messages.Add(line);
+    }
+
+    private void OnGroupMessageReceived(object? sender, GroupMessageVo message)
+    {
+        if (TabOf(message.GroupId) is { } tab) ShowMessage(tab, message);
+    }
+
+    private async void ChatTabControl_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        // Selection changes of the message lists inside the tabs bubble up here too.
+        if (!ReferenceEquals(e.OriginalSource, ChatTabControl)) return;
+        if (ChatTabControl.SelectedItem is not GroupChatTabItemVm tab || !_openedTabs.Add(tab)) return;
+
+        var state = ServiceLocator.GameState;
+        if (state.GetLastShoeNumber() > 0)
+        {
+            tab.CurrentShoeNumber = state.GetLastShoeNumber();
+            tab.CurrentRoundNumber = state.GetLastRoundNumber();
+        }
+
+        var (ok, msg, history) = await _http.GetGroupMessageHistoryAsync(tab.GroupId, 1, 50, Token);
+        if (!ok)
+        {
+            MessageBox.Show(msg, "消息加载失败");
+        }
+        else
+        {
+            // History goes before any line pushed while it loaded.
+            var at = 0;
+            foreach (var m in history ?? new List<GroupMessageVo>())
+                ShowMessage(tab, m, at++);
+            await _http.MarkGroupMessagesReadAsync(tab.GroupId, Token);
+        }
+
+        await ReloadRoadmapAsync(tab);
+    }
+
+    private async Task ReloadRoadmapAsync(GroupChatTabItemVm tab)
+    {
+        var (ok, _, input) = await _http.GetRoadmapInputAsync(tab.GroupId, Token);
+        if (ok && input != null) tab.Roadmap.Load(input);
+    }
+
+    private void CountdownTimer_OnTick(object? sender, EventArgs e)
+    {
+        foreach (var tab in ChatTabs.Where(t => t.BetCloseUntil != null))
+        {
+            tab.CountdownTick++;
+            tab.Messages.LastOrDefault(l => l.IsCloseBetMessage)
+                ?.UpdateCloseBetCountdown(tab.CurrentShoeNumber, tab.CurrentRoundNumber, tab.BetCloseRemainingSeconds);
+        }
+    }
+
+    private async Task<bool> SendTextAsync(GroupChatTabItemVm tab, string text, long? quoteMessageId = null)
+    {
+        var request = new GroupMessageSendRequest { GroupId = tab.GroupId, Type = GroupChatMessageLineVm.MessageTypeText, Content = text, QuoteMessageId = quoteMessageId };
+        var (ok, msg, sent) = await _http.SendGroupMessageAsync(request, Token);
+        if (!ok)
+        {
+            MessageBox.Show(msg, "发送失败");
+            return false;
+        }
+        if (sent != null) ShowMessage(tab, sent);
+        return true;
+    }
+
+    private async void SendButton_OnClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is not Button { DataContext: GroupChatTabItemVm tab, Parent: Panel row }) return;
+        var input = row.Children.OfType<TextBox>().First();
+        var text = input.Text.Trim();
+        if (text.Length == 0) return;
+
+        _pendingQuotes.TryGetValue(tab.GroupId, out var quote);
+        if (await SendTextAsync(tab, text, quote?.Raw.Id))
+        {
+            input.Clear();
+            _pendingQuotes.Remove(tab.GroupId);
+            StatusText.Text = "";
+        }
+    }
+
+    private void EmojiButton_OnClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is not Button { Tag: Popup popup } button) return;
+        popup.PlacementTarget = button;
+        popup.IsOpen = true;
+    }
+
+    private void EmojiItem_OnClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is not Button { Tag: string token } button) return;
+        // The emoji list lives in a popup whose Tag is the input box.
+        DependencyObject? d = button;
+        while (d != null && d is not Popup)
+            d = (d as FrameworkElement)?.Parent ?? VisualTreeHelper.GetParent(d);
+        if (d is not Popup { Tag: TextBox input } popup) return;
+        input.SelectedText = token;
+        input.CaretIndex += token.Length;
+        popup.IsOpen = false;
+        input.Focus();
+    }
+
+    private async void RecallMenuItem_OnClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is not MenuItem { DataContext: GroupChatMessageLineVm line } || line.Raw.Id is not long id) return;
+        var (ok, msg, recalled) = await _http.RecallGroupMessageAsync(id, Token);
+        if (!ok)
+        {
+            MessageBox.Show(msg, "撤回失败");
+            return;
+        }
+        if (recalled != null && TabOf(recalled.GroupId) is { } tab) ShowMessage(tab, recalled);
+    }
+
+    private void QuoteMenuItem_OnClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is not MenuItem { DataContext: GroupChatMessageLineVm line } || line.Raw.GroupId is not long gid) return;
+        _pendingQuotes[gid] = line;
+        StatusText.Text = $"引用：{line.NickLine}";
+    }
+
+    private void Link_OnRequestNavigate(object sender, RequestNavigateEventArgs e)
+    {
+        Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri) { UseShellExecute = true });
+        e.Handled = true;
+    }
+
+    /// <summary>
+    /// 开局 → 封盘 → 开牌（结算）→ 开局。A failed call shows its message and keeps the phase.
+    /// </summary>
+    private async void GameButton_OnClick(object sender, RoutedEventArgs e)
+    {
+        if (sender is not Button { DataContext: GroupChatTabItemVm tab } || !_busyTabs.Add(tab)) return;
+        try
+        {
+            switch (tab.GamePhase)
+            {
+                case GamePhase.StartRound:
+                    await StartRoundAsync(tab);
+                    break;
+                case GamePhase.CloseBetting:
+                    await CloseBettingAsync(tab);
+                    break;
+                case GamePhase.RevealCards:
+                    await RevealCardsAsync(tab);
+                    break;
+            }
+        }
+        finally
+        {
+            _busyTabs.Remove(tab);
+        }
+    }
+
+    private async Task StartRoundAsync(GroupChatTabItemVm tab)
+    {
+        var window = new GameStartRoundWindow { Owner = Window.GetWindow(this) };
+        window.ShowDialog();
+        if (!window.Confirmed) return;
+
+        ServiceLocator.GameState.SaveShoeAndRound(window.ShoeNumber, window.RoundNumber);
+        tab.CurrentShoeNumber = window.ShoeNumber;
+        tab.CurrentRoundNumber = window.RoundNumber;
+        if (tab.IsPaused)
+        {
+            var (ok, msg) = await _http.ResumeGroupAsync(tab.GroupId, Token);
+            if (!ok)
+            {
+                MessageBox.Show(msg, "恢复投注失败");
+                return;
+            }
+            tab.IsPaused = false;
+        }
+        tab.GamePhase = GamePhase.CloseBetting;
+    }
+
+    private async Task CloseBettingAsync(GroupChatTabItemVm tab)
+    {
+        var window = new GameCloseBetWindow { Owner = Window.GetWindow(this) };
+        window.ShowDialog();
+        if (!window.Confirmed) return;
+
+        var seconds = window.CountdownSeconds;
+        var (ok, msg) = await _http.PauseGroupAsync(tab.GroupId, seconds, Token);
+        if (!ok)
+        {
+            MessageBox.Show(msg, "封盘失败");
+            return;
+        }
+        ServiceLocator.GameState.SaveCountdownSeconds(seconds);
+        tab.CountdownSeconds = seconds;
+        tab.BetCloseUntil = DateTime.Now.AddSeconds(seconds);
+        tab.IsPaused = true;
+        if (await SendTextAsync(tab, GameMessageHelper.BuildCloseBetMessageText(tab.CurrentShoeNumber, tab.CurrentRoundNumber, seconds)))
+            tab.GamePhase = GamePhase.RevealCards;
+    }
+
+    private async Task RevealCardsAsync(GroupChatTabItemVm tab)
+    {
+        var window = new GameRevealCardsWindow(tab.CurrentShoeNumber, tab.CurrentRoundNumber) { Owner = Window.GetWindow(this) };
+        window.ShowDialog();
+        if (!window.Confirmed) return;
+
+        var (ok, msg, result) = await ServiceLocator.BaccaratSettlement.SettleAsync(
+            tab.GroupId, tab.CurrentShoeNumber, tab.CurrentRoundNumber, window.BankerCards, window.PlayerCards, Token);
+        if (!ok)
+        {
+            MessageBox.Show(msg, "结算失败");
+            return;
+        }
+        tab.LastRoundId = result?.RoundId;
+        tab.LastRoundSummary = $"第{tab.CurrentShoeNumber}靴第{tab.CurrentRoundNumber}铺：{result?.ResultLabel}";
+        tab.BetCloseUntil = null;
+        await ReloadRoadmapAsync(tab);
+        var r = tab.Roadmap;
+        tab.LastCumulativeSummary = $"共{r.TotalGames}局 庄{r.BankerWins} 闲{r.PlayerWins} 和{r.TieCount} 庄对{r.BankerPairCount} 闲对{r.PlayerPairCount} 幸运六{r.LuckySixCount}";
+        tab.GamePhase = GamePhase.StartRound;
     }
 }

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 using HeGuanApp.Services;
+using HeGuanApp.Views.Controls;
 
 namespace HeGuanApp.Views.Pages;
 
@@ -85,12 +87,18 @@ public sealed class GroupChatTabItemVm : INotifyPropertyChanged
         OnPropertyChanged(nameof(CountdownDisplayText));
     }
 
-    public string? LastRoundSummary { get; set; }
-    public string? LastCumulativeSummary { get; set; }
+    private string? _lastRoundSummary;
+    public string? LastRoundSummary { get => _lastRoundSummary; set { _lastRoundSummary = value; OnPropertyChanged(nameof(LastRoundSummary)); } }
+
+    private string? _lastCumulativeSummary;
+    public string? LastCumulativeSummary { get => _lastCumulativeSummary; set { _lastCumulativeSummary = value; OnPropertyChanged(nameof(LastCumulativeSummary)); } }
 
     public long? LastRoundId { get; set; }
 
     public RoadmapViewModel Roadmap { get; } = new RoadmapViewModel();
+
+    /// <summary>本群聊天消息（历史与实时推送），按时间顺序。</summary>
+    public ObservableCollection<GroupChatMessageLineVm> Messages { get; } = new();
 
     public event PropertyChangedEventHandler? PropertyChanged;
     private void OnPropertyChanged(string name) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
