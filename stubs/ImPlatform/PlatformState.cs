@@ -54,7 +54,7 @@ public class Message
 public record Bet(long UserId, string NickName, bool IsRobot, string BetType, decimal Amount, decimal NetProfit, string ResultDesc);
 
 public record Round(long RoundId, long GroupId, int ShoeNumber, int RoundNumber, string ResultType, int BankerTotal, int PlayerTotal,
-    bool HasBankerPair, bool HasPlayerPair, bool LuckySix, int BankerCardCount, DateTime SettleTime, List<Bet> Bets)
+    bool HasBankerPair, bool HasPlayerPair, bool LuckySix, DateTime SettleTime, List<Bet> Bets)
 {
     public string ResultLabel =>
         (ResultType switch { "BANKER" => "庄", "PLAYER" => "闲", _ => "和" }) +
@@ -307,7 +307,7 @@ public class PlatformState
                     net > 0 ? "赢" : net < 0 ? "输" : "退回");
             }).ToList();
             var round = new Round(_nextRoundId++, g.Id, r.ShoeNumber, r.RoundNumber, r.ResultType!, r.BankerTotal, r.PlayerTotal,
-                r.HasBankerPair, r.HasPlayerPair, r.LuckySix, bankerCards, DateTime.Now, bets);
+                r.HasBankerPair, r.HasPlayerPair, r.LuckySix, DateTime.Now, bets);
             _rounds.Add(round);
             return round;
         }
