@@ -58,6 +58,11 @@ public class RoadTests
 
         road.Calculate(Results("BBBBBBBB"));
         Assert.Equal(new[] { (0, 0), (1, 0), (2, 0), (3, 0), (4, 0), (5, 0), (5, 1), (5, 2) }, road.Columns[0].Select(e => (e.Row, e.Col)));
+
+        // 龙尾走到最后一列后不再放子，也不覆盖已放的格子。
+        road.Calculate(Results(new string('B', 80)));
+        Assert.Equal(75, road.Columns[0].Count);
+        Assert.Equal(75, road.GetCells().Count);
     }
 
     [Fact]
@@ -99,6 +104,8 @@ public class RoadTests
         Assert.Equal(CellType.RedSolid, p.SmallRoadIfBanker);
         Assert.Equal(CellType.BlueSolid, p.SmallRoadIfPlayer);
         Assert.Equal(CellType.Empty, p.CockroachIfBanker);
+        // 闲开新列时大路正好有三列：卡仔路不比较第三列的第一格，不出子。
+        Assert.Equal(CellType.Empty, p.CockroachIfPlayer);
         Assert.Equal(CellType.Empty, new PredictionService().Predict(new()).BigEyeIfBanker);
     }
 }

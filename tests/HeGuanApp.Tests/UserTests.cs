@@ -52,4 +52,19 @@ public class UserTests : IClassFixture<ImPlatformFixture>
         Assert.Equal(bytes, await client.GetByteArrayAsync(data.OriginUrl));
         Assert.False((await Http.UploadImageAsync(path + ".missing", token)).Success);
     }
+
+    [Fact]
+    public async Task FileUpload_WithExpiredToken_RetriesOnceWithTheRefreshedToken()
+    {
+        var oldToken = await ImPlatformFixture.LoginDealerAsync();
+        await ImPlatformFixture.LoginDealerAsync();
+        var path = Path.Combine(Path.GetTempPath(), $"file-{Guid.NewGuid():N}.txt");
+        await File.WriteAllTextAsync(path, "局数表");
+
+        var (ok, message, _) = await Http.UploadFileAsync(path, oldToken).WaitAsync(TimeSpan.FromSeconds(10));
+
+        Assert.False(ok);
+        Assert.Equal("Token expired, retry", message);
+        Assert.True((await Http.UploadFileAsync(path, ServiceLocator.TokenStorage.GetToken()!)).Success);
+    }
 }

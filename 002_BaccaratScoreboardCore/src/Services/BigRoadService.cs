@@ -144,6 +144,8 @@ public class BigRoadService
 
             // 寻找放置位置
             var position = FindPosition(currentRow, currentCol);
+            // 超出范围：位置被夹到已占的最后一列
+            if (_grid[position.row, position.col] != null) break;
 
             var entry = new BigRoadEntry
             {
@@ -212,7 +214,7 @@ public class BigRoadService
                 col++;
             }
         }
-        else if (row > 0 && row < MaxRows)
+        else if (row > 0 && row < MaxRows && col < MaxCols)
         {
             if (_grid[row, col] != null && _grid[row, col].IsOccupied)
             {

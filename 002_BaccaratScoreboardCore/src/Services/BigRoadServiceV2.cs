@@ -156,7 +156,8 @@ public class BigRoadServiceV2
     {
         if (_columns.Count == 0) return 0;
         var last = _columns.Last();
-        if (last.Count == 0) return 0;
+        // An empty last column means its streak no longer fitted, so no later streak fits either.
+        if (last.Count == 0) return MaxCols;
         
         // Uses the streak's starting column, not where its tail ended, then skips columns whose
         // top cell is taken.

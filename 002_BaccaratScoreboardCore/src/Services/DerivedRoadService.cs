@@ -333,7 +333,8 @@ public class DerivedRoadService
         // Only the single hypothetical cell is scored, using the same rules as the full road.
         if (rowIdx == 0)
         {
-            // 新列第一个
+            // 新列第一个；offset 列本身的第一格不比较，不出子
+            if (newCol == offset) return null;
             return CompareForNewColumn(simulated, newCol, offset);
         }
         else

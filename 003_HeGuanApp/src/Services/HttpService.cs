@@ -18,13 +18,15 @@ namespace HeGuanApp.Services
     public class HttpService
     {
         private readonly HttpClient _client;
+        private readonly HttpClient _uploadClient;
 
         public HttpService()
         {
             _client = new HttpClient();
-            // One client instance is reused for every request. The 30-second timeout also covers
-            // large file and video uploads, which are sent as one byte array.
+            // One client instance is reused for every request but the file and video uploads,
+            // which are sent as one byte array and take as long as the connection needs.
             _client.Timeout = TimeSpan.FromSeconds(30);
+            _uploadClient = new HttpClient { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
         }
 
         private static string BaseUrl => AppConfig.ImPlatformBaseUrl;
@@ -756,12 +758,11 @@ namespace HeGuanApp.Services
                 if (!string.IsNullOrEmpty(token))
                     requestMessage.Headers.Add("accessToken", Uri.EscapeDataString(token));
 
-                var response = await _client.SendAsync(requestMessage);
+                var response = await _uploadClient.SendAsync(requestMessage);
                 var responseText = await response.Content.ReadAsStringAsync();
                 // This upload always checks for expiry, because no autoRefresh flag exists. The
-                // nested call does check again, so repeated 401s with repeated successful
-                // refreshes keep recursing.
-                if (await HandleTokenExpiredAsync(responseText, () => UploadFileAsync(filePath, token)))
+                // nested call sends the refreshed token and checks again.
+                if (await HandleTokenExpiredAsync(responseText, () => UploadFileAsync(filePath, ServiceLocator.TokenStorage.GetToken() ?? token)))
                     return (false, "Token expired, retry", null);
                 return ParseFileUploadUrl(responseText);
             }
@@ -808,11 +809,11 @@ namespace HeGuanApp.Services
                 if (!string.IsNullOrEmpty(token))
                     requestMessage.Headers.Add("accessToken", Uri.EscapeDataString(token));
 
-                var response = await _client.SendAsync(requestMessage);
+                var response = await _uploadClient.SendAsync(requestMessage);
                 var responseText = await response.Content.ReadAsStringAsync();
                 // As with file upload, expiry handling here is unconditional and the nested retry
-                // also checks for expiry.
-                if (await HandleTokenExpiredAsync(responseText, () => UploadVideoAsync(filePath, token)))
+                // sends the refreshed token and also checks for expiry.
+                if (await HandleTokenExpiredAsync(responseText, () => UploadVideoAsync(filePath, ServiceLocator.TokenStorage.GetToken() ?? token)))
                     return (false, "Token expired, retry", null);
                 return await ParseResponse<UploadVideoResultVo>(responseText);
             }

@@ -172,20 +172,27 @@ namespace HeGuanApp.Views
                     return;
                 }
 
-                // 保存选择的头像路径
-                _selectedAvatarPath = filePath;
+                // 预览头像；无法解码的文件不保存路径
+                try
+                {
+                    var bitmap = new BitmapImage();
+                    bitmap.BeginInit();
+                    // OnLoad reads the file during EndInit, so it is not held open while the window
+                    // stays up.
+                    bitmap.CacheOption = BitmapCacheOption.OnLoad;
+                    // This is only a preview; nothing is uploaded until Save.
+                    bitmap.UriSource = new Uri(filePath, UriKind.Absolute);
+                    bitmap.EndInit();
 
-                // 预览头像
-                var bitmap = new BitmapImage();
-                bitmap.BeginInit();
-                // OnLoad reads the file during EndInit, so it is not held open while the window
-                // stays up.
-                bitmap.CacheOption = BitmapCacheOption.OnLoad;
-                // This is only a preview; nothing is uploaded until Save.
-                bitmap.UriSource = new Uri(filePath, UriKind.Absolute);
-                bitmap.EndInit();
+                    AvatarImage.Source = bitmap;
 
-                AvatarImage.Source = bitmap;
+                    // 保存选择的头像路径
+                    _selectedAvatarPath = filePath;
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show($"无法读取该图片：{ex.Message}", "提示", MessageBoxButton.OK, MessageBoxImage.Warning);
+                }
             }
         }
 
