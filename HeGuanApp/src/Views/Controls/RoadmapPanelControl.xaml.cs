@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using BaccaratScoreboard.Core.Models;
+using BaccaratScoreboard.Core.Services;
 using HeGuanApp.Services;
 
 namespace HeGuanApp.Views.Controls;
@@ -60,9 +61,9 @@ public partial class RoadmapPanelControl : UserControl
         LuckyRun.Text = _vm.LuckySixCount.ToString();
 
         DrawBigRoad(_vm.BigRoadCells);
-        DrawDerivedRoad(BigEyeCanvas, _vm.BigEyeRoadCells, DerivedCell, 6);
-        DrawDerivedRoad(SmallRoadCanvas, _vm.SmallRoadCells, DerivedCell, 6);
-        DrawDerivedRoad(CockroachCanvas, _vm.CockroachRoadCells, DerivedCell, 6);
+        DrawDerivedRoad(BigEyeCanvas, _vm.BigEyeRoadCells, DerivedCell, DerivedRoadService.MaxRows);
+        DrawDerivedRoad(SmallRoadCanvas, _vm.SmallRoadCells, DerivedCell, DerivedRoadService.MaxRows);
+        DrawDerivedRoad(CockroachCanvas, _vm.CockroachRoadCells, DerivedCell, DerivedRoadService.MaxRows);
         DrawThreeStarRoad(_vm.ThreeStarRoadCells);
         DrawBeadRoad(_vm.BeadRoadCells);
         DrawPrediction(_vm.Prediction);
@@ -85,13 +86,13 @@ public partial class RoadmapPanelControl : UserControl
         BigRoadCanvas.Children.Clear();
         // The main road is a fixed grid of 6 rows by 40 columns at 13 units, so the canvas is 520
         // by 78. Cells beyond column 39 or row 5 are still drawn but fall outside the grid.
-        DrawGrid(BigRoadCanvas, BigCell, 6, 40);
+        DrawGrid(BigRoadCanvas, BigCell, BigRoadServiceV2.MaxRows, 40);
         foreach (var c in cells)
             DrawMainRoadCell(BigRoadCanvas, c, BigCell);
         // Width and height are set explicitly because a Canvas does not size itself to its
         // children, and the surrounding Border would otherwise collapse.
         BigRoadCanvas.Width = 40 * BigCell;
-        BigRoadCanvas.Height = 6 * BigCell;
+        BigRoadCanvas.Height = BigRoadServiceV2.MaxRows * BigCell;
     }
 
     private void DrawDerivedRoad(Canvas canvas, IReadOnlyList<RoadmapCell> cells, double size, int rows)
@@ -121,7 +122,7 @@ public partial class RoadmapPanelControl : UserControl
     private void DrawBeadRoad(IReadOnlyList<RoadmapCell> cells)
     {
         BeadCanvas.Children.Clear();
-        DrawGrid(BeadCanvas, BeadCell, 6, 14);
+        DrawGrid(BeadCanvas, BeadCell, BeadRoadService.MaxRows, BeadRoadService.MaxCols);
         foreach (var c in cells)
         {
             double x = c.Col * BeadCell;
@@ -152,8 +153,8 @@ public partial class RoadmapPanelControl : UserControl
             // With a 4-unit dot, subtracting 5 leaves a 1-unit margin from the cell edge.
             if (c.HasPlayerPair) AddDot(BeadCanvas, x + BeadCell - 5, y + BeadCell - 5, Brushes.DarkBlue);
         }
-        BeadCanvas.Width = 14 * BeadCell;
-        BeadCanvas.Height = 6 * BeadCell;
+        BeadCanvas.Width = BeadRoadService.MaxCols * BeadCell;
+        BeadCanvas.Height = BeadRoadService.MaxRows * BeadCell;
     }
 
     private void DrawPrediction(PredictionResult? prediction)
