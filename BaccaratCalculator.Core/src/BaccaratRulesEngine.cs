@@ -97,8 +97,7 @@ public class BaccaratRulesEngine
         var bt = input.BankerHandTotal % 10;
         // Only totals are known here, so the player is always recorded as not drawing and both
         // third cards as -1. The banker draw flag is copied from the input as given.
-        var outcome = BuildOutcome(-1, -1, pt, bt, playerDrewThird: false, bankerDrewThird: input.HasBankerCard3);
-        return outcome;
+        return BuildOutcome(-1, -1, pt, bt, playerDrewThird: false, bankerDrewThird: input.HasBankerCard3);
     }
 
     private static PossibleOutcome BuildOutcome(int playerThirdCard, int bankerThirdCard, int playerTotal, int bankerTotal, bool playerDrewThird, bool bankerDrewThird) =>

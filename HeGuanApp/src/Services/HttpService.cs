@@ -321,7 +321,7 @@ namespace HeGuanApp.Services
                 if (dataElement.TryGetProperty("needSubUserLogin", out var needSub) && needSub.ValueKind == JsonValueKind.True)
                     return (false, "当前账号为管理员客服，请选择子账号登录。荷官端暂不支持，请在后台改为普通客服或使用客服 PC 端选择子账号登录。", null, null);
 
-                // P0 核验：登录响应必须包含 heGuanIs=1，否则拒绝
+                // 核验：登录响应必须包含 heGuanIs=1，否则拒绝
                 int? heGuanIs = null;
                 if (dataElement.TryGetProperty("heGuanIs", out var hgi) && hgi.ValueKind == JsonValueKind.Number)
                 {

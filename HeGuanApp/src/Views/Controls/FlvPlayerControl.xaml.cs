@@ -181,7 +181,7 @@ namespace HeGuanApp.Views.Controls
     // 看门狗：8 秒内未进入 playing 则判定卡黑屏，触发重连
     clearWatch();
     watchTimer=setTimeout(function(){ if(v.readyState<3 && !stop){ scheduleRetry(url); } },8000);
-    // [MOD] 真正开始播放时清掉“连接中…”遮罩（之前只清了看门狗，导致已出画仍显示连接中） - 2026-06-22 16:40:00
+    // 真正开始播放时清掉“连接中…”遮罩，并清掉看门狗
     v.addEventListener('playing',function(){ clearWatch(); setStatus(''); },{once:true});
   }
   function playStream(url){

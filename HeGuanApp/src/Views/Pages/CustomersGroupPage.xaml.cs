@@ -160,8 +160,7 @@ public partial class CustomersGroupPage : System.Windows.Controls.UserControl
             // Reset before the lookup so that a failed user info call leaves no stale owner rights
             // from an earlier load.
             _myUserId = null;
-            var userInfoResult = await _http.GetUserInfoAsync(token);
-            var (uok, _, user) = userInfoResult;
+            var (uok, _, user) = await _http.GetUserInfoAsync(token);
             // Ids of zero or below are taken as unknown, which removes pause and resume rights for
             // every row.
             if (uok && user?.Id is long id && id > 0)
